@@ -26,22 +26,22 @@ namespace WiRNS
 		private static int MaxBackup;
 		private static bool iWasService;
 		private static string sAppPath;
-		private static string vbCrLf;
+		private static string vbCrLf = "\r\n";
 		private static Process WiRNSProcess;
-		public static string aPath;
-		public static string WiRNSPath;
+		public static string aPath = Application.StartupPath;
+		public static string WiRNSPath = aPath;
 		private static RegistryKey regKey;
 		private static RegistryKey regKeyUpdates;
-		private static int LastisRunning;
+		private static int LastisRunning = 2;
 		private static string UpdateServerPath;
 		private static string tempPath;
-		private static ArrayList DeleteList;
-		private static CultureInfo culture;
-		private static DateTime startDate;
+		private static ArrayList DeleteList = new ArrayList();
+		private static CultureInfo culture = new CultureInfo("en-US");
+		private static DateTime startDate = new DateTime(2005,7,10);
 		private static string fileViewer;
 		private static string httpGet;
 		private static System.Threading.Mutex objMutex;
-		private static int[] MenuList;
+		private static int[] MenuList = {0,2,4,6,16,17,18,19,20,21,22,23};
 		private static Process process;
 		
 		[STAThread()]
@@ -118,6 +118,7 @@ namespace WiRNS
 					else
 					{
 						isNormal = "0";
+						WiRNSProcess = new Process();
 					}
 					sAppPath = Application.StartupPath + "\\StartWirnsMinimized.bat";
 					WiRNSProcess.StartInfo.FileName = sAppPath;
@@ -1124,7 +1125,6 @@ namespace WiRNS
 			//
 			// See if we need any registry or folder changes
 			//
-			GetWiRNSPath();
 			RegistryKey regKey = Registry.LocalMachine.OpenSubKey("Software\\WiRNS",true);
 
 			if (regKey == null)
@@ -1138,6 +1138,7 @@ namespace WiRNS
 				regKeyConfig = Registry.LocalMachine.CreateSubKey("Software\\WiRNS\\configuration");
 				regKeyConfig.SetValue("configured","false".ToLower());
 			}
+			GetWiRNSPath();
 			string IP = "";
 			
 			IP = GetIP();
