@@ -45,7 +45,7 @@ namespace WiRNS
 			try
 			{
 				// Watch for changes in the size of the log files.
-				watcher = new FileSystemWatcher(modMain.aPath + "\\", "*.log");
+				watcher = new FileSystemWatcher(modMain.aPath, "*.log");
 				// Only a change in file length raises Changed.
 				watcher.NotifyFilter = NotifyFilters.Size;
 				watcher.Changed     += new FileSystemEventHandler(OnChanged);

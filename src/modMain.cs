@@ -297,6 +297,7 @@ namespace WiRNS
 		}
 		private static void openURL(Object sender, EventArgs e)
 		{
+			process = new Process();
 			process.StartInfo.FileName = "rundll32.exe";
 			process.StartInfo.UseShellExecute = true;
 			MenuItem mi = (MenuItem)sender;
@@ -379,7 +380,7 @@ namespace WiRNS
 
 			try
 			{
-				if (httpGet != "")
+				if (process.StartInfo.FileName != "rundll32.exe")
 				{
 					process.StartInfo.Arguments = "http://" + getwiRNSip() + fn;
 				}
@@ -478,9 +479,9 @@ namespace WiRNS
 					{
 						for (int i = 0; (mobServiceController.CanStop == false && i < 25); i++)
 						{
-							mobNotifyIcon.Icon = new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("Running.ico"));
+							mobNotifyIcon.Icon = new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("WiRNSController.Running.ico"));
 							System.Threading.Thread.Sleep(100);
-							mobNotifyIcon.Icon = new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("Starting.ico"));
+							mobNotifyIcon.Icon = new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("WiRNSController.Starting.ico"));
 							System.Threading.Thread.Sleep(100);
 						}
 				
