@@ -34,7 +34,7 @@ namespace WiRNS
 		private static RegistryKey regKeyUpdates;
 		private static int LastisRunning = 2;
 		private static string UpdateServerPath;
-		private static string tempPath;
+		private static string tempPath = aPath + "\\temp\\";
 		private static ArrayList DeleteList = new ArrayList();
 		private static CultureInfo culture = new CultureInfo("en-US");
 		private static DateTime startDate = new DateTime(2005,7,10);
@@ -66,6 +66,7 @@ namespace WiRNS
 
 			regKey = Registry.LocalMachine.OpenSubKey("Software\\WiRNS\\configuration", true);
 			regKeyUpdates = Registry.LocalMachine.OpenSubKey("Software\\WiRNS\\updates", true);
+			UpdateServerPath = Convert.ToString(regKeyUpdates.GetValue("UpdateServerPath","http://updates.example/WiRNSUpdater/"));
 			if (System.IO.File.Exists(aPath+"\\Plugins\\RDDNSServer.dll"))UpdateServerPath = "http://updates.example/RDDNSUpdater/";
 			fileViewer = Convert.ToString(regKey.GetValue("fileViewer","notepad.exe".ToLower()));
 			httpGet = Convert.ToString(regKey.GetValue("httpGet",""));
