@@ -7,6 +7,9 @@ namespace WiRNS
 {
 	public class Security : Form
 	{
+		// Left open, as the monitor's own keys are: on Mono, closing a writable key cuts off the
+		// monitor's other handles on the same key.
+		private RegistryKey regKey = Registry.LocalMachine.OpenSubKey("Software\\WiRNS\\configuration", true);
 		private CheckBox doLogin;
 		private CheckBox allowRemoteSecurity;
 		private Button ok;
@@ -68,18 +71,14 @@ namespace WiRNS
 			this.Text = "WiRNS Security";
 			this.ResumeLayout(false);
 
-			RegistryKey regKey = Registry.LocalMachine.OpenSubKey("Software\\WiRNS\\configuration", false);
 			doLogin.Checked = Convert.ToBoolean(regKey.GetValue("DoLogin", "false"));
 			allowRemoteSecurity.Checked = Convert.ToBoolean(regKey.GetValue("allowRemoteSecurity", "true"));
-			regKey.Close();
 		}
 
 		private void OkClick(object sender, EventArgs e)
 		{
-			RegistryKey regKey = Registry.LocalMachine.OpenSubKey("Software\\WiRNS\\configuration", true);
 			regKey.SetValue("DoLogin", doLogin.Checked.ToString().ToLower());
 			regKey.SetValue("allowRemoteSecurity", allowRemoteSecurity.Checked.ToString().ToLower());
-			regKey.Close();
 			Close();
 		}
 
