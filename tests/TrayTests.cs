@@ -117,6 +117,7 @@ namespace WiRNSMon.Tests
 			File.AppendAllText(logOf("sql"), "sql second\n");
 			Monitor.Invoke(() => { ((Button)window.Controls.Find("refresh", true)[0]).PerformClick(); return 0; });
 			Assert.Contains("sql second", textOf("sql"));
+			Monitor.Invoke(() => { window.Close(); return 0; });
 		}
 
 		[Fact]
