@@ -56,6 +56,8 @@ namespace WiRNS
 
 		protected override void Dispose( bool disposing )
 		{
+			if (disposing && watcher != null)
+				watcher.Dispose();
 			base.Dispose(disposing);
 		}
 
@@ -313,27 +315,34 @@ namespace WiRNS
 			// single reload.
 			watcher.EnableRaisingEvents = false;
 			Thread.Sleep(5000);
+			// A window closed during the wait has no boxes left to reload.
+			if (IsDisposed)
+				return;
 			// This strips the four-character ".log" extension, so "wirns.sql.log" becomes
 			// "wirns.sql", which is compared with the mapped control names.
 			string fileName = e.Name.Substring(0, e.Name.Length - 4);
 
-			foreach (Control c in tabControl1.Controls)
+			// The watcher raises this on a thread of its own: the boxes are reloaded on the window's thread.
+			Invoke((MethodInvoker)delegate
 			{
-				foreach (Control c2 in c.Controls)
+				foreach (Control c in tabControl1.Controls)
 				{
-					if (c2 is RichTextBox)
+					foreach (Control c2 in c.Controls)
 					{
-						string logName = c2.Name;
-						if (logName != "wirns")
-							logName = "wirns." + logName;
+						if (c2 is RichTextBox)
+						{
+							string logName = c2.Name;
+							if (logName != "wirns")
+								logName = "wirns." + logName;
 
-						if (string.Equals(logName, fileName, StringComparison.OrdinalIgnoreCase))
-							ProcessLogFile((RichTextBox)c2);
+							if (string.Equals(logName, fileName, StringComparison.OrdinalIgnoreCase))
+								ProcessLogFile((RichTextBox)c2);
 
-						ScrollReset(c2);
+							ScrollReset(c2);
+						}
 					}
 				}
-			}
+			});
 			watcher.EnableRaisingEvents = true;
 		}
 		

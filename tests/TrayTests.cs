@@ -111,9 +111,12 @@ namespace WiRNSMon.Tests
 			{
 				Assert.Contains(box + " first", textOf(box));
 			}
-			// A change of size reloads the tab after five seconds.
+			// A change of size reloads the tab after five seconds, on the window's thread.
+			int loadedOn = 0;
+			Monitor.Invoke(() => { window.Controls.Find("wirns", true)[0].TextChanged += delegate { loadedOn = Environment.CurrentManagedThreadId; }; return 0; });
 			File.AppendAllText(logOf("wirns"), "wirns second\n");
 			Monitor.WaitFor(() => textOf("wirns").Contains("wirns second"));
+			Assert.Equal(Monitor.Invoke(() => Environment.CurrentManagedThreadId), loadedOn);
 			File.AppendAllText(logOf("sql"), "sql second\n");
 			Monitor.Invoke(() => { ((Button)window.Controls.Find("refresh", true)[0]).PerformClick(); return 0; });
 			Assert.Contains("sql second", textOf("sql"));
