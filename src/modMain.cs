@@ -291,7 +291,7 @@ namespace WiRNS
 					//Disallow a Start request when server is Starting
 					mobContextMenu.MenuItems[1].Enabled = false;
 					//Allow a stop request when Starting
-					mobContextMenu.MenuItems[2].Enabled = true;
+					mobContextMenu.MenuItems[0].Enabled = true;
 				}
 				mobNotifyIcon.Visible = true;
 			}
@@ -829,7 +829,7 @@ namespace WiRNS
 								if (File.Exists(strFile))
 								{
 									bool result = false;
-									while (!result)
+									for (int i = 0; (!result && i < 20); i++)
 									{
 										//Make sure the file is in Read/Write mode
 										try 
@@ -960,7 +960,7 @@ namespace WiRNS
 					if (File.Exists(strFile))
 					{
 						bool result = false;
-						while (!result)
+						for (int i = 0; (!result && i < 20); i++)
 						{
 							//Make sure the file is in Read/Write mode
 							try 
@@ -1340,9 +1340,9 @@ namespace WiRNS
 			}
 			if (File.Exists(fileStat))
 			{
+				StreamReader sReader = new StreamReader(fileStat);
 				try
 				{
-					StreamReader sReader = new StreamReader(fileStat);
 					string result;
 					int myControl = 0;
 					result = sReader.ReadLine();
@@ -1409,7 +1409,6 @@ namespace WiRNS
 						}
 						result = sReader.ReadLine();
 					} while (result != null);
-					sReader.Close();
 				}
 				catch (Exception ex)
 				{
@@ -1417,6 +1416,7 @@ namespace WiRNS
 					frm1.Refresh();
 					updateAvailable = false;
 				}
+				sReader.Close();
 			}
 			return updateAvailable;
 		}

@@ -63,6 +63,8 @@ namespace WiRNSMon.Tests
 			thread.Start();
 			ready.WaitOne();
 			WaitForTray();
+			// On a fresh registry the tray shows the Stopped icon from the start.
+			WaitFor(() => Invoke(() => ((NotifyIcon)Field("mobNotifyIcon")).Icon != null));
 			Config("wirnsip", "127.0.0.1:" + FreePort());
 		}
 

@@ -24,7 +24,7 @@ namespace WiRNSMon.Tests
 			Monitor.Config("running", "1");
 			Monitor.WaitFor(() => Monitor.Item("Stop").Enabled && !Monitor.Item("Start").Enabled && Monitor.Item("Administration").Enabled && Monitor.Item("Index").Enabled);
 			Monitor.Config("running", "-1");
-			Monitor.WaitFor(() => !Monitor.Item("Stop").Enabled && !Monitor.Item("Start").Enabled && Monitor.Item("Restart").Enabled && !Monitor.Item("Index").Enabled);
+			Monitor.WaitFor(() => Monitor.Item("Stop").Enabled && !Monitor.Item("Start").Enabled && !Monitor.Item("Restart").Enabled && !Monitor.Item("Index").Enabled);
 			Monitor.Config("running", "0");
 			Monitor.WaitFor(() => !Monitor.Item("Stop").Enabled && Monitor.Item("Start").Enabled && !Monitor.Item("Channel Guide").Enabled && Monitor.Item("Security").Enabled);
 		}
