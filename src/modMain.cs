@@ -198,6 +198,10 @@ namespace WiRNS
 				mobTimer = new System.Timers.Timer();
 				mobTimer.AutoReset = true;
 				mobTimer.Interval = 1000;
+				//Raise Elapsed on this thread, which owns the tray icon and its menu
+				Control timerControl = new Control();
+				timerControl.CreateControl();
+				mobTimer.SynchronizingObject = timerControl;
 				mobTimer.Elapsed += new System.Timers.ElapsedEventHandler(mobTimer_Elapsed);
 				mobTimer.Start();
 			}
