@@ -90,9 +90,9 @@ namespace WiRNSMon.Tests
 			Invoke(() => { Item(path).PerformClick(); return 0; });
 		}
 
-		public static void BeginClick(params string[] path)
+		public static IAsyncResult BeginClick(params string[] path)
 		{
-			ui.BeginInvoke((MethodInvoker)delegate { Item(path).PerformClick(); });
+			return ui.BeginInvoke((MethodInvoker)delegate { Item(path).PerformClick(); });
 		}
 
 		public static MenuItem Item(params string[] path)

@@ -144,11 +144,13 @@ namespace WiRNSMon.Tests
 		[Fact]
 		public void AboutShowsTheServerVersion()
 		{
-			Monitor.BeginClick("About");
+			IAsyncResult clicked = Monitor.BeginClick("About");
 			Form box = null;
 			Monitor.WaitFor(() => (box = Monitor.Invoke(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "About WiRNSMon"))) != null);
 			string text = string.Join("\n", box.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(string)).Select(f => (string)f.GetValue(box)));
 			Monitor.Invoke(() => { box.Close(); return 0; });
+			// Waits until the box's own message loop has ended: under Mono, an Exit handled inside it does not end the monitor.
+			Assert.True(clicked.AsyncWaitHandle.WaitOne(15000));
 			Assert.Contains("WiRNS Version: " + AssemblyName.GetAssemblyName(FileIn("Wirns_Main.dll")).Version, text);
 		}
 
