@@ -68,7 +68,7 @@ namespace WiRNS
 			regKeyUpdates = Registry.LocalMachine.OpenSubKey("Software\\WiRNS\\updates", true);
 			UpdateServerPath = Convert.ToString(regKeyUpdates.GetValue("UpdateServerPath","http://updates.example/WiRNSUpdater/"));
 			if (System.IO.File.Exists(aPath+"\\Plugins\\RDDNSServer.dll"))UpdateServerPath = "http://updates.example/RDDNSUpdater/";
-			fileViewer = Convert.ToString(regKey.GetValue("fileViewer","notepad.exe".ToLower()));
+			fileViewer = Convert.ToString(regKey.GetValue("fileViewer","notepad.exe"));
 			httpGet = Convert.ToString(regKey.GetValue("httpGet",""));
 			CheckServiceAllowed();
 			string isNormal = "0";
@@ -1142,7 +1142,7 @@ namespace WiRNS
 			if (regKeyConfig == null)
 			{
 				regKeyConfig = Registry.LocalMachine.CreateSubKey("Software\\WiRNS\\configuration");
-				regKeyConfig.SetValue("configured","false".ToLower());
+				regKeyConfig.SetValue("configured","false");
 			}
 			GetWiRNSPath();
 			string IP = "";
@@ -1170,7 +1170,7 @@ namespace WiRNS
 			}
 			if ((string)regKeyConfig.GetValue("SerialControl") == null)
 			{
-				regKeyConfig.SetValue("SerialControl","false".ToLower());
+				regKeyConfig.SetValue("SerialControl","false");
 			}
 			if ((string)regKeyConfig.GetValue("GuideTimer") == null)
 			{
@@ -1182,15 +1182,15 @@ namespace WiRNS
 			}
 			if ((string)regKeyConfig.GetValue("DownloadPowerOff") == null)
 			{
-				regKeyConfig.SetValue("DownloadPowerOff","true".ToLower());
+				regKeyConfig.SetValue("DownloadPowerOff","true");
 			}
 			if ((string)regKeyConfig.GetValue("DownloadAll") == null)
 			{
-				regKeyConfig.SetValue("DownloadAll","false".ToLower());
+				regKeyConfig.SetValue("DownloadAll","false");
 			}
 			if ((string)regKeyConfig.GetValue("ConfirmDelete") == null)
 			{
-				regKeyConfig.SetValue("ConfirmDelete","true".ToLower());
+				regKeyConfig.SetValue("ConfirmDelete","true");
 			}
 			if ((string)regKeyConfig.GetValue("ispport") == null)
 			{
@@ -1198,19 +1198,19 @@ namespace WiRNS
 			}
 			if ((string)regKeyConfig.GetValue("DoLogin") == null)
 			{
-				regKeyConfig.SetValue("DoLogin","false".ToLower());
+				regKeyConfig.SetValue("DoLogin","false");
 			}
 			if ((string)regKeyConfig.GetValue("allowRemoteSecurity") == null)
 			{
-				regKeyConfig.SetValue("allowRemoteSecurity","true".ToLower());
+				regKeyConfig.SetValue("allowRemoteSecurity","true");
 			}
 			if ((string)regKeyConfig.GetValue("backupDB") == null)
 			{
-				regKeyConfig.SetValue("backupDB","false".ToLower());
+				regKeyConfig.SetValue("backupDB","false");
 			}
 			if ((string)regKeyConfig.GetValue("NetConnect") == null)
 			{
-				regKeyConfig.SetValue("NetConnect","false".ToLower());
+				regKeyConfig.SetValue("NetConnect","false");
 			}
 			if ((string)regKeyConfig.GetValue("NetConnectTime") == null)
 			{
@@ -1218,11 +1218,11 @@ namespace WiRNS
 			}
 			if ((string)regKeyConfig.GetValue("awayMode") == null)
 			{
-				regKeyConfig.SetValue("awayMode","false".ToLower());
+				regKeyConfig.SetValue("awayMode","false");
 			}
 			if ((string)regKeyConfig.GetValue("upnpServer") == null)
 			{
-				regKeyConfig.SetValue("upnpServer","false".ToLower());
+				regKeyConfig.SetValue("upnpServer","false");
 			}
 			if ((string)regKeyConfig.GetValue("serialNumber") == null)
 			{
@@ -1240,7 +1240,7 @@ namespace WiRNS
 			}
 			if ((string)regKeyConfig.GetValue("fileViewer") == null)
 			{
-				regKeyConfig.SetValue("fileViewer","notepad.exe".ToLower());
+				regKeyConfig.SetValue("fileViewer","notepad.exe");
 			}
 			if ((string)regKeyConfig.GetValue("httpGet") == null)
 			{
