@@ -772,7 +772,7 @@ namespace WiRNS
 								}
 								catch (Exception ex)
 								{
-									frm1.UpdateStatus("ERROR Backing up current installation: " + vbCrLf + ex.Message.ToString());
+									frm1.UpdateStatus("ERROR Backing up current installation: " + vbCrLf + ex.Message);
 									frm1.Refresh();
 								}
 								sReader.Close();
@@ -813,7 +813,7 @@ namespace WiRNS
 									}
 									catch (Exception ex)
 									{
-										frm1.UpdateStatus("ERROR Deleting "+DeleteList[i]+" : " + vbCrLf + ex.Message.ToString());
+										frm1.UpdateStatus("ERROR Deleting "+DeleteList[i]+" : " + vbCrLf + ex.Message);
 										frm1.Refresh();
 									}
 								}
@@ -854,7 +854,7 @@ namespace WiRNS
 								}
 								catch (Exception ex)
 								{
-									frm1.UpdateStatus("ERROR deleting "+strFile+" : " + vbCrLf + ex.Message.ToString());
+									frm1.UpdateStatus("ERROR deleting "+strFile+" : " + vbCrLf + ex.Message);
 									frm1.Refresh();
 								}
 
@@ -874,12 +874,12 @@ namespace WiRNS
 									}
 									catch (Exception ex)
 									{
-										frm1.UpdateStatus("ERROR setting file dates for "+strFile+" : " + vbCrLf + ex.Message.ToString());
+										frm1.UpdateStatus("ERROR setting file dates for "+strFile+" : " + vbCrLf + ex.Message);
 									}
 								}
 								catch (Exception ex)
 								{
-									frm1.UpdateStatus("ERROR updating "+strFile+" : " + vbCrLf + ex.Message.ToString());
+									frm1.UpdateStatus("ERROR updating "+strFile+" : " + vbCrLf + ex.Message);
 									frm1.Refresh();
 								}
 							}
@@ -910,7 +910,7 @@ namespace WiRNS
 							}
 							catch (Exception ex)
 							{
-								frm1.UpdateStatus("ERROR deleting "+strFile+" : " + vbCrLf + ex.Message.ToString());
+								frm1.UpdateStatus("ERROR deleting "+strFile+" : " + vbCrLf + ex.Message);
 								frm1.Refresh();
 							}
 							frm1.UpdateStatus("Updating " + strFile);
@@ -925,14 +925,14 @@ namespace WiRNS
 							}
 							catch (Exception ex)
 							{
-								frm1.UpdateStatus("ERROR updating "+strFile+" : " + vbCrLf + ex.Message.ToString());
+								frm1.UpdateStatus("ERROR updating "+strFile+" : " + vbCrLf + ex.Message);
 							}
 						}
 					}
 				}
 				catch (Exception ex)
 				{
-					frm1.UpdateStatus("ERROR in doUpdates - ABORTING : " + vbCrLf + ex.Message.ToString());
+					frm1.UpdateStatus("ERROR in doUpdates - ABORTING : " + vbCrLf + ex.Message);
 				}
 				if (wasStopped)
 				{
@@ -985,7 +985,7 @@ namespace WiRNS
 					}
 					catch (Exception ex)
 					{
-						frm1.UpdateStatus("ERROR deleting "+strFile+" : " + vbCrLf + ex.Message.ToString());
+						frm1.UpdateStatus("ERROR deleting "+strFile+" : " + vbCrLf + ex.Message);
 					}
 
 					
@@ -1003,12 +1003,12 @@ namespace WiRNS
 						}
 						catch (Exception ex)
 						{
-							frm1.UpdateStatus("ERROR setting file dates for "+strFile+" : " + vbCrLf + ex.Message.ToString());
+							frm1.UpdateStatus("ERROR setting file dates for "+strFile+" : " + vbCrLf + ex.Message);
 						}
 					}
 					catch (Exception ex)
 					{
-						frm1.UpdateStatus("ERROR updating "+strFile+" : " + vbCrLf + ex.Message.ToString());
+						frm1.UpdateStatus("ERROR updating "+strFile+" : " + vbCrLf + ex.Message);
 					}
 				}
 			}
@@ -1038,7 +1038,7 @@ namespace WiRNS
 					}
 					catch (Exception ex)
 					{
-						frm1.UpdateStatus("ERROR deleting "+strFile+" : " + vbCrLf + ex.Message.ToString());
+						frm1.UpdateStatus("ERROR deleting "+strFile+" : " + vbCrLf + ex.Message);
 					}
 					frm1.UpdateStatus("Restoring " + strFile);
 					try
@@ -1051,7 +1051,7 @@ namespace WiRNS
 					}
 					catch (Exception ex)
 					{
-						frm1.UpdateStatus("ERROR Restoring "+strFile+" : " + vbCrLf + ex.Message.ToString());
+						frm1.UpdateStatus("ERROR Restoring "+strFile+" : " + vbCrLf + ex.Message);
 					}
 				}
 				frm1.UpdateStatus("Starting WiRNS");
@@ -1114,7 +1114,7 @@ namespace WiRNS
 			}
 			catch (Exception ex)
 			{
-				MessageBox.Show(ex.Message.ToString(),"Error",MessageBoxButtons.OK,MessageBoxIcon.Error,MessageBoxDefaultButton.Button1);
+				MessageBox.Show(ex.Message,"Error",MessageBoxButtons.OK,MessageBoxIcon.Error,MessageBoxDefaultButton.Button1);
 			}
 		}
 
@@ -1337,7 +1337,7 @@ namespace WiRNS
 				}
 				catch (Exception ex) 
 				{
-					frm1.UpdateStatus("ERROR Getting File Manifest: " + vbCrLf + ex.Message.ToString());
+					frm1.UpdateStatus("ERROR Getting File Manifest: " + vbCrLf + ex.Message);
 					frm1.Refresh();
 				}
 				regKeyUpdates.SetValue(FileName,lastCheck.ToString(culture.DateTimeFormat));
@@ -1416,7 +1416,7 @@ namespace WiRNS
 				}
 				catch (Exception ex)
 				{
-					frm1.UpdateStatus("ERROR during Update.  ABORTING : " + vbCrLf + ex.Message.ToString());
+					frm1.UpdateStatus("ERROR during Update.  ABORTING : " + vbCrLf + ex.Message);
 					frm1.Refresh();
 					updateAvailable = false;
 				}
@@ -1477,7 +1477,7 @@ namespace WiRNS
 				}
 				catch (Exception ex)
 				{
-					frm1.UpdateStatus("ERROR Downloading: " + FileName + " : "+ vbCrLf + ex.Message.ToString());
+					frm1.UpdateStatus("ERROR Downloading: " + FileName + " : "+ vbCrLf + ex.Message);
 					frm1.Refresh();
 					checkPass = false;
 				}
