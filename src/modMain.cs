@@ -591,9 +591,8 @@ namespace WiRNS
 				strBuilder.Append(vbCrLf);
 				strBuilder.Append(vbCrLf);
 				strBuilder.Append("WiRNSMon Version: ");
-				strBuilder.Append((Assembly.GetEntryAssembly().GetName().Version));
+				strBuilder.Append(Assembly.GetEntryAssembly().GetName().Version);
 				MessageBox.Show(strBuilder.ToString(), "About WiRNSMon",MessageBoxButtons.OK,MessageBoxIcon.Information);
-				strBuilder = null;
 			}
 			catch (Exception)
 			{
@@ -1062,8 +1061,7 @@ namespace WiRNS
 		}
 		private static string getwiRNSip()
 		{
-			string wirnsIP = Convert.ToString(regKey.GetValue("wirnsip"," "));
-			return wirnsIP;
+			return Convert.ToString(regKey.GetValue("wirnsip"," "));
 		}
 		private static void SetMenuState(bool Running)
 		{
@@ -1145,9 +1143,7 @@ namespace WiRNS
 				regKeyConfig.SetValue("configured","false");
 			}
 			GetWiRNSPath();
-			string IP = "";
-			
-			IP = GetIP();
+			string IP = GetIP();
 			if ((string)regKeyConfig.GetValue("wirnsip") == null)
 			{
 				regKeyConfig.SetValue("wirnsip",IP);
@@ -1314,7 +1310,7 @@ namespace WiRNS
 			{
 				if (allComponents)
 				{
-					lastCheck = new DateTime(2005,7,10);
+					lastCheck = startDate;
 				}
 				else
 				{
@@ -1393,7 +1389,7 @@ namespace WiRNS
 									//Get the last write time for the file to see if it has been updated.
 									if (allComponents)
 									{
-										lastCheck = new DateTime(2005,7,10);
+										lastCheck = startDate;
 									}
 									else
 									{
@@ -1534,7 +1530,7 @@ namespace WiRNS
 		}
 		private static DateTime getFileDate(string file)
 		{
-			DateTime workingDate = new DateTime(2005,7,10);
+			DateTime workingDate = startDate;
 			try
 			{
 				workingDate = File.GetLastWriteTime(file);
