@@ -285,8 +285,7 @@ namespace WiRNS
 
 		public void AllResize()
 		{
-			// This centres the button and keeps it 60 px above the bottom edge; a width of 602
-			// gives x = (602 - 75) / 2 = 263.
+			// This centres the button and keeps it 60 px above the bottom edge.
 			refresh.Location = new Point((Width - refresh.Width) / 2, Height - 60);
 
 			tabControl1.Width = Width - 25;
